@@ -1,0 +1,3 @@
+namespace Bootstrapper.Services;
+
+public record ModuleVersion(string Version, string DownloadUrl, long? Size = null, bool IsSigned = true);

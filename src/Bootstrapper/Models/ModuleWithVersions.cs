@@ -1,0 +1,3 @@
+namespace Bootstrapper.Services;
+
+public record ModuleWithVersions(string Id, string Name, string Description, List<ModuleVersion> Versions, string? InstalledVersion = null);

@@ -1,0 +1,3 @@
+namespace Bootstrapper.Models;
+
+public record RegistryKeyConfig(string Hive, string Path, List<RegistryValueConfig> Values);

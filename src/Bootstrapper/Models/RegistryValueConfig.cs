@@ -1,0 +1,3 @@
+namespace Bootstrapper.Models;
+
+public record RegistryValueConfig(string Name, string Type, string Value);

@@ -1,0 +1,3 @@
+namespace Bootstrapper.Models;
+
+public record RunningProcess(int Id, string Name, string Path);

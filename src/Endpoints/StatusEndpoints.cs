@@ -1,0 +1,15 @@
+using Bootstrapper.Services;
+
+namespace Bootstrapper.Endpoints;
+
+public static class StatusEndpoints
+{
+    public static void MapStatusEndpoints(this WebApplication app)
+    {
+        app.MapGet("/api/status", (IPrerequisiteService prerequisiteService) =>
+        {
+            var statuses = prerequisiteService.CheckAll();
+            return Results.Ok(statuses);
+        });
+    }
+}

@@ -1,0 +1,10 @@
+namespace Bootstrapper.Models;
+
+public enum PrereqState
+{
+    Detected,
+    Missing,
+    Installing,
+    Installed,
+    Failed
+}

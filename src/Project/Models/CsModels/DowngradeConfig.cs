@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+namespace Bootstrapper.Models;
+
+public record DowngradeConfig(
+	List<string> DiscardFiles);

@@ -1,0 +1,5 @@
+namespace Bootstrapper.Models;
+
+public record DownloadSourceConfig(
+	string Label,
+	string Url);

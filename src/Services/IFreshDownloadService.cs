@@ -1,0 +1,10 @@
+using System.Net.Http;
+
+namespace Bootstrapper.Services;
+
+public interface IFreshDownloadService
+{
+    Task<DownloadCopy> FindNewestCopyAsync(string url, CancellationToken cancellationToken);
+
+    Task<HttpResponseMessage> GetNewestCopyAsync(string url, HttpCompletionOption completionOption, CancellationToken cancellationToken);
+}
