@@ -1,0 +1,3 @@
+namespace Bootstrapper.Models;
+
+public record AutostartConfig(string Executable);

@@ -1,0 +1,3 @@
+namespace Bootstrapper.Models;
+
+public record ConfigFieldConfig(string Key, string Label, bool Required = false);

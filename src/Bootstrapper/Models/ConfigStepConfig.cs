@@ -1,0 +1,3 @@
+namespace Bootstrapper.Models;
+
+public record ConfigStepConfig(string Title, List<ConfigFieldConfig> Fields);

@@ -1,0 +1,3 @@
+namespace Bootstrapper.Models;
+
+public record DiagnosticCheck(string Name, bool Ok, string Detail);

@@ -1,0 +1,3 @@
+namespace Bootstrapper.Models;
+
+public record DiagnosticsResult(bool Ok, List<DiagnosticCheck> Checks);

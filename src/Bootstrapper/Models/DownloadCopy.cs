@@ -1,0 +1,3 @@
+namespace Bootstrapper.Services;
+
+public record DownloadCopy(string Url, long? Size, DateTimeOffset? LastModified);
