@@ -7,7 +7,9 @@ var root = Path.GetFullPath(args.Length > 0 ? args[0] : ".");
 var app = WebApplication.Create();
 app.Urls.Add("http://localhost:8080");
 
+// Files first: the listing's route below matches every path
 app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(root), ServeUnknownFileTypes = true });
+app.UseRouting();
 
 app.MapGet("/{**path}", (string? path) =>
 {
