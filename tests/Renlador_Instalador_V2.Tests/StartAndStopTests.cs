@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Bootstrapper.Infrastructure;
 using Bootstrapper.Services;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -39,6 +40,17 @@ public class StartAndStopTests
 
         await using var second = new WebApplicationFactory<Program>();
         Assert.Throws<InvalidOperationException>(() => second.CreateClient());
+    }
+
+    [Fact]
+    public async Task ServesTheEmbeddedPageInProduction()
+    {
+        WaitForNoInstance();
+        await using var installer = new WebApplicationFactory<Program>().WithWebHostBuilder(builder => builder.UseEnvironment("Production"));
+        var client = installer.CreateClient();
+
+        Assert.Contains("Instalador de RalbeFen", await client.GetStringAsync("/"));
+        Assert.Equal("ralbefen", (await client.GetFromJsonAsync<JsonElement>("/api/product")).GetProperty("id").GetString());
     }
 
     [Fact]
