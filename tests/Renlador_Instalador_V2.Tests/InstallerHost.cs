@@ -16,12 +16,12 @@ using Microsoft.Extensions.Options;
 
 namespace Bootstrapper.Tests;
 
-/// <summary>The installer as Program starts it, its HTTP answered by Server: one host shared by the tests that need it.</summary>
+/// <summary>The installer as Program starts it, its HTTP answered by DownloadServer: one host shared by the tests that need it.</summary>
 public class InstallerHost : WebApplicationFactory<Program>
 {
     public static readonly string RepoRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
 
-    public readonly FakeServer Server = new();
+    public readonly FakeServer DownloadServer = new();
 
     // Kestrel, as the installer runs: it gives the request body size limit that the uploads set
     public InstallerHost()
@@ -53,14 +53,14 @@ public class InstallerHost : WebApplicationFactory<Program>
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        builder.ConfigureTestServices(services => services.AddHttpClient(Options.DefaultName).ConfigurePrimaryHttpMessageHandler(() => Server));
+        builder.ConfigureTestServices(services => services.AddHttpClient(Options.DefaultName).ConfigurePrimaryHttpMessageHandler(() => DownloadServer));
 
     /// <summary>Makes the shipped product active with a new DeployTarget, over a new registry and task folder and an empty server.</summary>
     public ProductConfig Use(Func<ProductConfig, ProductConfig>? change = null)
     {
         UseNewRegistry();
-        Server.Files.Clear();
-        Server.Requests.Clear();
+        DownloadServer.Files.Clear();
+        DownloadServer.Requests.Clear();
         var product = Services.GetRequiredService<ProductCatalog>().GetAll()[0] with { DeployTarget = Path.Combine(NewFolder(), "RalbeFen") };
         return Holder.Current = change?.Invoke(product) ?? product;
     }

@@ -16,7 +16,7 @@ public partial class InstallerTests
     public async Task ListsEachModulesVersions()
     {
         var module = host.Use().Modules![0];
-        host.Server.Files[module.VersionsUrl!] = Encoding.UTF8.GetBytes("""
+        host.DownloadServer.Files[module.VersionsUrl!] = Encoding.UTF8.GetBytes("""
             <pre>10 <A HREF="Pagos.1.2.0.zip">Pagos.1.2.0.zip</A><br>
             20 <A HREF="Pagos.1.10.0.signed.zip">Pagos.1.10.0.signed.zip</A><br>
             30 <A HREF="Pagos.zip">Pagos.zip</A><br>
@@ -29,9 +29,9 @@ public partial class InstallerTests
         Assert.Equal(10, versions[1].GetProperty("size").GetInt64());
 
         // An empty listing, or one that fails: the FixedUrl
-        host.Server.Files[module.VersionsUrl!] = [];
+        host.DownloadServer.Files[module.VersionsUrl!] = [];
         Assert.Equal(module.FixedUrl, Assert.Single(await ModuleVersions()).GetProperty("downloadUrl").GetString());
-        host.Server.Files.Clear();
+        host.DownloadServer.Files.Clear();
         Assert.Equal("latest", Assert.Single(await ModuleVersions()).GetProperty("version").GetString());
     }
 

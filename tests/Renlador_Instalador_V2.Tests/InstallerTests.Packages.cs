@@ -16,8 +16,8 @@ public partial class InstallerTests
         {
             DownloadConfig = new DownloadConfig("fixed", FixedSources: [new("Estable", "http://localhost:8080/a.zip"), new("Pruebas", "http://localhost:8080/b.zip")]),
         });
-        host.Server.Files["http://localhost:8080/a.zip"] = new byte[10];
-        host.Server.Files["http://localhost:8080/b.zip"] = new byte[20];
+        host.DownloadServer.Files["http://localhost:8080/a.zip"] = new byte[10];
+        host.DownloadServer.Files["http://localhost:8080/b.zip"] = new byte[20];
 
         var versions = (await client.GetFromJsonAsync<JsonElement>("/api/versions")).EnumerateArray().ToList();
 
@@ -26,7 +26,7 @@ public partial class InstallerTests
         Assert.All(versions, version => Assert.Equal(FakeServer.LastModified, version.GetProperty("lastModified").GetDateTimeOffset()));
         Assert.All(versions, version => Assert.Equal("latest", version.GetProperty("version").GetString()));
 
-        host.Server.Files.Clear();
+        host.DownloadServer.Files.Clear();
         Assert.Equal(HttpStatusCode.BadGateway, (await client.GetAsync("/api/versions")).StatusCode);
     }
 
@@ -82,7 +82,7 @@ public partial class InstallerTests
 
         Assert.Equal(["RalbeFen.db", "RalbeFen.dll", "RalbeFen.exe"], Directory.GetFiles(product.DeployTarget + ".new").Select(Path.GetFileName).Order());
         Assert.Equal("2.1.0", File.ReadAllText(product.DeployTarget + ".new.ready"));
-        Assert.True(host.Server.Requests[0].Headers.CacheControl!.NoCache);
+        Assert.True(host.DownloadServer.Requests[0].Headers.CacheControl!.NoCache);
 
         var events = await ReadEvents(client, "/api/deploy/stream?url=http://localhost:8080/otro.zip");
         Assert.Equal("error", events[^1].GetProperty("type").GetString());
@@ -92,7 +92,7 @@ public partial class InstallerTests
     /// <summary>Serves a package of that version at the product's URL and stages it through the deploy stream.</summary>
     private async Task Stage(ProductConfig product, string version)
     {
-        host.Server.Files[product.DownloadConfig!.FixedUrl!] = Zip(PackageFolder(version));
+        host.DownloadServer.Files[product.DownloadConfig!.FixedUrl!] = Zip(PackageFolder(version));
         var events = await ReadEvents(client, "/api/deploy/stream?url=" + Uri.EscapeDataString(product.DownloadConfig.FixedUrl!));
         Assert.Equal("complete", events[^1].GetProperty("type").GetString());
     }

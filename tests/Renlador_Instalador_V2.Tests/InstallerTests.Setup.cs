@@ -50,7 +50,7 @@ public partial class InstallerTests
     public async Task InstallsTheMissingPrerequisites()
     {
         var installerUrl = host.Use().Prerequisites[0].InstallerUrl;
-        host.Server.Files[installerUrl] = Encoding.UTF8.GetBytes($"""
+        host.DownloadServer.Files[installerUrl] = Encoding.UTF8.GetBytes($"""
             #!/bin/sh
             key="$REGISTRY_ROOT/{RuntimeKey.Replace('\\', '/')}"
             mkdir -p "$key" && printf dword:528040 > "$key/Release"
@@ -61,7 +61,7 @@ public partial class InstallerTests
         Assert.Equal("complete", events[^1].GetProperty("type").GetString());
 
         host.Use();
-        host.Server.Files[installerUrl] = "#!/bin/sh\n"u8.ToArray();
+        host.DownloadServer.Files[installerUrl] = "#!/bin/sh\n"u8.ToArray();
         events = await ReadEvents(client, "/api/prereqs/stream");
         Assert.Equal([PrereqState.Installing, PrereqState.Failed], events.SkipLast(1).Select(State));
         Assert.Equal("error", events[^1].GetProperty("type").GetString());
@@ -192,7 +192,7 @@ public partial class InstallerTests
         Write(Path.Combine(moduleFolder, "Pagos.config"), "mine");
         Write(Path.Combine(moduleFolder, "Pagos.old.dll"), "");
         await Stage(product, "2.1.0");
-        host.Server.Files[module.FixedUrl!] = Zip(ModuleFolder("1.3.0"));
+        host.DownloadServer.Files[module.FixedUrl!] = Zip(ModuleFolder("1.3.0"));
         // The dataphone's USB driver is installed already
         WriteRegistry(module.Dataphone!.Setup!.DriverDetectionKey + @"\Version", "1.0");
 
