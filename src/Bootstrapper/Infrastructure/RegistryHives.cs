@@ -11,6 +11,11 @@ public static class RegistryHives
     public static RegistryKey Hive(string hiveOrKeyPath) =>
         hiveOrKeyPath.StartsWith("HKLM") ? Registry.LocalMachine : Registry.CurrentUser;
 
-    /// <summary>The path below the hive of a key path whose first segment names it.</summary>
-    public static string SubKey(string keyPath) => keyPath[(keyPath.IndexOf('\\') + 1)..];
+    /// <summary>Opens a key path whose first segment names its hive; null when the key is not there.</summary>
+    public static RegistryKey? OpenKey(string keyPath) => Hive(keyPath).OpenSubKey(SubKey(keyPath));
+
+    /// <summary>Opens a key path whose first segment names its hive for writing, creating it where it is not there.</summary>
+    public static RegistryKey CreateKey(string keyPath) => Hive(keyPath).CreateSubKey(SubKey(keyPath), writable: true);
+
+    private static string SubKey(string keyPath) => keyPath[(keyPath.IndexOf('\\') + 1)..];
 }

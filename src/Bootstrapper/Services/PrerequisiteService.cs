@@ -78,7 +78,7 @@ public class PrerequisiteService(
     /// <summary>Detected when the value is there and meets DetectionMinValue and DetectionMinVersion, where they are set.</summary>
     private static PrerequisiteStatus Check(PrerequisiteConfig prerequisite)
     {
-        using var key = RegistryHives.Hive(prerequisite.DetectionKey).OpenSubKey(RegistryHives.SubKey(prerequisite.DetectionKey));
+        using var key = RegistryHives.OpenKey(prerequisite.DetectionKey);
         var value = key?.GetValue(prerequisite.DetectionValue)?.ToString();
 
         var detected = value != null

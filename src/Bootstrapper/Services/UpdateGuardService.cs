@@ -33,7 +33,7 @@ public class UpdateGuardService(ActiveProductHolder activeProductHolder, ILogger
                 var values = new Dictionary<string, JsonElement?>();
                 if (pause.RegistryKey != null)
                 {
-                    using var key = RegistryHives.Hive(pause.RegistryKey).OpenSubKey(RegistryHives.SubKey(pause.RegistryKey));
+                    using var key = RegistryHives.OpenKey(pause.RegistryKey);
                     foreach (var name in pause.RegistryValues ?? [])
                         values[name] = key?.GetValue(name) is { } data ? JsonSerializer.SerializeToElement(data) : null;
                 }
@@ -44,7 +44,7 @@ public class UpdateGuardService(ActiveProductHolder activeProductHolder, ILogger
 
             if (pause.RegistryKey != null)
             {
-                using var key = RegistryHives.Hive(pause.RegistryKey).CreateSubKey(RegistryHives.SubKey(pause.RegistryKey), writable: true);
+                using var key = RegistryHives.CreateKey(pause.RegistryKey);
                 foreach (var name in pause.RegistryValues ?? [])
                     key.SetValue(name, 0, RegistryValueKind.DWord);
             }
@@ -65,7 +65,7 @@ public class UpdateGuardService(ActiveProductHolder activeProductHolder, ILogger
                 var saved = JsonSerializer.Deserialize<SavedState>(File.ReadAllText(SavedStatePath))!;
                 if (saved.RegistryKey != null)
                 {
-                    using var key = RegistryHives.Hive(saved.RegistryKey).CreateSubKey(RegistryHives.SubKey(saved.RegistryKey), writable: true);
+                    using var key = RegistryHives.CreateKey(saved.RegistryKey);
                     foreach (var (name, data) in saved.Values)
                     {
                         if (data is not { } element)
@@ -87,7 +87,7 @@ public class UpdateGuardService(ActiveProductHolder activeProductHolder, ILogger
             if (_pendingReset is { } reset)
             {
                 _pendingReset = null;
-                using var key = RegistryHives.Hive(reset.RegistryKey).CreateSubKey(RegistryHives.SubKey(reset.RegistryKey), writable: true);
+                using var key = RegistryHives.CreateKey(reset.RegistryKey);
                 foreach (var (name, value) in reset.ResetValues)
                     key.SetValue(name, value, RegistryValueKind.DWord);
                 foreach (var name in reset.DeleteValues)
