@@ -64,12 +64,15 @@ public partial class InstallerTests
     public async Task StagesAnUploadedPackage()
     {
         var product = host.Use();
-        var upload = await Upload("/api/versions/import", Form("file", "RalbeFen.zip", Zip(PackageFolder("2.1.0"))));
+        var package = PackageFolder("2.1.0");
+        Write(Path.Combine(package, "Configuración.xml"), "<a/>");
+        var upload = await Upload("/api/versions/import", Form("file", "RalbeFen.zip", Zip(package)));
 
         var events = await ReadEvents(client, "/api/deploy/stream?url=local:" + upload.GetProperty("token").GetString());
 
         Assert.Equal("complete", events[^1].GetProperty("type").GetString());
         Assert.True(File.Exists(Path.Combine(product.DeployTarget + ".new", "RalbeFen.exe")));
+        Assert.True(File.Exists(Path.Combine(product.DeployTarget + ".new", "Configuración.xml")));
         Assert.Equal("2.1.0", File.ReadAllText(product.DeployTarget + ".new.ready"));
     }
 

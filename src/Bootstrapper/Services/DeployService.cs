@@ -131,7 +131,7 @@ public class DeployService(
                     continue;
                 }
 
-                var targetPath = Path.Combine(stagingDir, relativePath.Replace('/', Path.DirectorySeparatorChar));
+                var targetPath = ModuleImportService.SafeCombine(stagingDir, relativePath);
 
                 if (relativePath.EndsWith('/'))
                 {
@@ -468,28 +468,28 @@ public class DeployService(
         return zip.Entries.All(entry => EntryName(entry) == prefix || EntryName(entry).StartsWith(prefix)) ? prefix : string.Empty;
     }
 
-    /// <summary>ZipFile.Open defaults to UTF-8, so Latin1 is selected explicitly to keep the raw bytes
-    /// of the names; EntryName recovers the real names from them</summary>
-    internal static ZipArchive OpenZip(string zipFilePath) => ZipFile.Open(zipFilePath, ZipArchiveMode.Read, Encoding.Latin1);
+    /// <summary>ZipFile.Open defaults to UTF-8, so CP437 is selected explicitly for the names stored without the
+    /// UTF-8 flag, keeping their raw bytes; EntryName recovers the real names from them</summary>
+    internal static ZipArchive OpenZip(string zipFilePath) => ZipFile.Open(zipFilePath, ZipArchiveMode.Read, Encoding.GetEncoding(437));
 
-    // StrictUtf8 — throws on invalid UTF-8, so names that are not UTF-8 fall back to CP437
+    // StrictUtf8 — throws on invalid UTF-8, so names that are not UTF-8 stay as CP437 decoded them
     private static readonly Encoding StrictUtf8 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
 
     internal static string EntryName(ZipArchiveEntry entry)
     {
         var name = entry.FullName;
-        // Characters above 255 mean the name was already decoded properly
-        if (name.Any(character => character > 255))
+        var bytes = Encoding.GetEncoding(437).GetBytes(name);
+        // Characters CP437 has no byte for mean the name was stored as UTF-8 and already decoded properly
+        if (Encoding.GetEncoding(437).GetString(bytes) != name)
             return name.Replace('\\', '/');
 
-        var bytes = Encoding.Latin1.GetBytes(name);
         try
         {
             return StrictUtf8.GetString(bytes).Replace('\\', '/');
         }
         catch (DecoderFallbackException)
         {
-            return Encoding.GetEncoding(437).GetString(bytes).Replace('\\', '/');
+            return name.Replace('\\', '/');
         }
     }
 }

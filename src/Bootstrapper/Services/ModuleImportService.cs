@@ -362,7 +362,7 @@ public class ModuleImportService(ActiveProductHolder activeProductHolder, ILogge
     private static ModuleImportResult Invalid(string token, string sourceName, string error) =>
         new(token, sourceName, false, null, false, null, 0, 0, new List<string> { error }, new List<string>());
 
-    private static string SafeCombine(string rootFolder, string relativePath)
+    internal static string SafeCombine(string rootFolder, string relativePath)
     {
         var fullRoot = Path.GetFullPath(rootFolder) + Path.DirectorySeparatorChar;
         var combined = Path.GetFullPath(Path.Combine(rootFolder, relativePath.Replace('/', Path.DirectorySeparatorChar)));
