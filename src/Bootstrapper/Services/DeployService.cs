@@ -478,9 +478,10 @@ public class DeployService(
     internal static string EntryName(ZipArchiveEntry entry)
     {
         var name = entry.FullName;
-        var bytes = Encoding.GetEncoding(437).GetBytes(name);
+        var cp437 = Encoding.GetEncoding(437);
+        var bytes = cp437.GetBytes(name);
         // Characters CP437 has no byte for mean the name was stored as UTF-8 and already decoded properly
-        if (Encoding.GetEncoding(437).GetString(bytes) != name)
+        if (cp437.GetString(bytes) != name)
             return name.Replace('\\', '/');
 
         try
