@@ -1,3 +1,3 @@
-namespace Bootstrapper.Services;
+namespace Bootstrapper.Models;
 
 public record DownloadCopy(string Url, long? Size, DateTimeOffset? LastModified);

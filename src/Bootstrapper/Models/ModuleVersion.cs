@@ -1,3 +1,3 @@
-namespace Bootstrapper.Services;
+namespace Bootstrapper.Models;
 
 public record ModuleVersion(string Version, string DownloadUrl, long? Size = null, bool IsSigned = true);

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using Bootstrapper.Models;
 
 namespace Bootstrapper.Services;
 
