@@ -5,12 +5,12 @@ namespace Bootstrapper.Models;
 public record DataphoneStatus(
 	string ModuleId,
 	string Name,
-	string DllPath,
-	string DllVersion,
-	string ConfigFolder,
+	string? DllPath,
+	string? DllVersion,
+	string? ConfigFolder,
 	List<DataphoneFileConfig> ConfigFiles,
 	List<string> MissingConfigFiles,
 	bool ConfigInsideModule,
-	string UnusedConfigCopy,
-	string ModuleConfigFolder,
+	string? UnusedConfigCopy,
+	string? ModuleConfigFolder,
 	List<string> Problems);

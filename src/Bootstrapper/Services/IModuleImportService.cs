@@ -9,11 +9,11 @@ public interface IModuleImportService
 
     Task<ModuleImportResult> ImportZipAsync(string moduleId, IFormFile zipFile, CancellationToken cancellationToken);
 
-    string GetImportedFolder(string moduleId, string token);
+    string? GetImportedFolder(string moduleId, string token);
 
     Task<ModuleImportResult> ImportPackageAsync(IFormFile zipFile, CancellationToken cancellationToken);
 
-    string GetImportedPackage(string token);
+    string? GetImportedPackage(string token);
 
     void DeleteImports();
 }

@@ -8,7 +8,7 @@ public interface IModulesService
 
     List<DataphoneStatus> GetDataphoneStatuses();
 
-    string GetDataphoneConfigFolder(string moduleId);
+    string? GetDataphoneConfigFolder(string moduleId);
 
     DataphoneStatus UseModuleDataphoneConfig(string moduleId);
 
