@@ -38,10 +38,9 @@ public class DeployService(
         var product = activeProductHolder.Current;
         var deployTarget = Path.TrimEndingDirectorySeparator(product.DeployTarget);
         var stagingDir = deployTarget + ".new";
-        var backupDir = deployTarget + ".bak";
         var tempDir = Path.Combine(Path.GetTempPath(), "tk_installer");
         var zipPath = Path.Combine(tempDir, "payload.zip");
-        var isLocalImport = downloadUrl.StartsWith("local:");
+        var isLocalImport = downloadUrl.StartsWith(ModuleImportService.LocalUrlPrefix);
 
         try
         {
@@ -49,7 +48,7 @@ public class DeployService(
 
             if (isLocalImport)
             {
-                var importedPackage = moduleImportService.GetImportedPackage(downloadUrl["local:".Length..]);
+                var importedPackage = moduleImportService.GetImportedPackage(downloadUrl[ModuleImportService.LocalUrlPrefix.Length..]);
                 if (importedPackage is null)
                     throw new InvalidOperationException("El .zip subido ya no está disponible. Vuelve a subirlo.");
 
@@ -62,12 +61,12 @@ public class DeployService(
                 await writer.WriteAsync(new SseMessage("progress", "Descargando paquete de instalación...", 0), cancellationToken);
                 logger.LogInformation("Downloading payload from {Url}", downloadUrl);
 
-                using var request = await freshDownloadService.GetNewestCopyAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                using var response = await freshDownloadService.GetNewestCopyAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 
-                var total = request.Content.Headers.ContentLength ?? -1L;
+                var total = response.Content.Headers.ContentLength ?? -1L;
                 logger.LogInformation("Download started — content-length: {Total}", total);
 
-                await using var responseStream = await request.Content.ReadAsStreamAsync(cancellationToken);
+                await using var responseStream = await response.Content.ReadAsStreamAsync(cancellationToken);
                 await using var fileWriter = File.Create(zipPath);
 
                 var buffer = new byte[81920];
@@ -116,8 +115,8 @@ public class DeployService(
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                // Имена файлов могут оказаться в формате CP437 — декодируем их,
-                // а не оставляем кракозяблами
+                // File names may be stored as CP437 — decode them,
+                // rather than leave them garbled
                 var fullName = EntryName(entry);
 
                 // Some ZIPs have no root prefix (flat archive)
