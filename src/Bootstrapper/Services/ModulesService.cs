@@ -50,7 +50,7 @@ public partial class ModulesService : IModulesService
     }
 
     /// <summary>
-    /// The versions published in <see cref="ModuleConfig.VersionsUrl"/> (an Apache directory listing), newest
+    /// The versions published in <see cref="ModuleConfig.VersionsUrl"/> (an IIS directory listing), newest
     /// first. Archives without a version number in their name are dropped, and
     /// <see cref="ModuleConfig.MinimumVersion"/> is the oldest one kept. If the listing is unavailable or
     /// empty, the only version is <see cref="ModuleConfig.FixedUrl"/> (<c>latest</c>).
