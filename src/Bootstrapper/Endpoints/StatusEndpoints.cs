@@ -8,8 +8,7 @@ public static class StatusEndpoints
     {
         app.MapGet("/api/status", (IPrerequisiteService prerequisiteService) =>
         {
-            var statuses = prerequisiteService.CheckAll();
-            return Results.Ok(statuses);
+            return Results.Ok(prerequisiteService.CheckAll());
         });
     }
 }

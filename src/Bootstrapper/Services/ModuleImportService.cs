@@ -116,7 +116,7 @@ public class ModuleImportService(ActiveProductHolder activeProductHolder, ILogge
     /// </summary>
     public async Task<ModuleImportResult> ImportPackageAsync(IFormFile zipFile, CancellationToken cancellationToken)
     {
-        var product = activeProductHolder.Current!;
+        var product = activeProductHolder.Current;
         var token = Guid.NewGuid().ToString("N");
         var importFolder = Path.Combine(ImportsRoot, PackageImportsFolderName, token);
         Directory.CreateDirectory(importFolder);
@@ -275,7 +275,7 @@ public class ModuleImportService(ActiveProductHolder activeProductHolder, ILogge
         }
 
         var moduleVersion = FileVersionInfo.GetVersionInfo(dllPath).FileVersion;
-        var installedVersion = InstalledVersions.ForModule(activeProductHolder.Current!, module);
+        var installedVersion = InstalledVersions.ForModule(activeProductHolder.Current, module);
         if (Version.TryParse(moduleVersion, out var parsedImported) && Version.TryParse(installedVersion, out var parsedInstalled))
         {
             if (parsedImported < parsedInstalled)
